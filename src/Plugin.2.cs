@@ -212,7 +212,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var shader = ConfigureBoxValuable(prefab, 1450, 2.4f, new(0.94f, 0.46f, 0.047f), Vector3.zero, ValuableVolume.Type.Wide, VolumeTop, 75f);
             SetCollectibleImpact(prefab, candidates, "Metal");
             MemeCollectibleModels.CreateSign(prefab.transform, shader, LoadCollectibleArt("gbely.png"));
-        }, pickupParticles: true) is not null;
+        }, spawnInLevels: true) is not null;
         // Every registration runs even if an earlier one failed. The result is true only when all
         // three succeeded.
         var registeredBanknote = RegisterCeskeValuable("MGFitmanova stovka", candidates, prefab =>
@@ -221,14 +221,14 @@ public sealed partial class Plugin : BaseUnityPlugin
             SetCollectibleImpact(prefab, candidates, "Paper");
             MemeCollectibleModels.CreateBanknote(prefab.transform, shader, LoadCollectibleArt("mgfitman-stovka.png"));
             prefab.AddComponent<CeskeGrabVoice>().ConfigureBanknote();
-        }, pickupParticles: true) is not null;
+        }, spawnInLevels: true) is not null;
         var registeredMug = RegisterCeskeValuable("Prasklý hrníček", candidates, prefab =>
         {
             var shader = ConfigureBoxValuable(prefab, 450, 0.43f, new(0.37f, 0.285f, 0.246f), new(-0.047f, 0f, 0f), ValuableVolume.Type.Small, 100f, 0f);
             SetCollectibleImpact(prefab, candidates, "Ceramic");
             MemeCollectibleModels.CreateMug(prefab.transform, shader, LoadCollectibleArt("hrnicek-potisk.png"));
             prefab.AddComponent<CeskeGrabVoice>().ConfigureMug();
-        }, pickupParticles: true) is not null;
+        }, spawnInLevels: true) is not null;
         return registeredSign && registeredBanknote && registeredMug;
     }
 

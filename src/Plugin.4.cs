@@ -5,9 +5,13 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using ExitGames.Client.Photon;
 using HarmonyLib;
 using loaforcsSoundAPI;
 using loaforcsSoundAPI.SoundPacks.Data;
+using Photon.Pun;
+using Photon.Realtime;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -313,6 +317,136 @@ namespace TalriDor {
             __0 %= count;
             return true;
         }
+        PackErrorListener packErrors;
+        float nextStatusCheck;
+        /// <summary>
+        /// Runs first in Awake, so the pack's log is watched before the sound API loads it. The
+        /// loaded packs are read from the sound API's internal list, found by name.
+        /// </summary>
+        void InitializeComponentStatus() {
+            MemesState = ComponentState.Loading;
+            paintingsState = ComponentState.Loading;
+            try {
+                packErrors = new PackErrorListener();
+                BepInEx.Logging.Logger.Listeners.Add(packErrors);
+                var handler = typeof(SoundAPI).Assembly.GetType("loaforcsSoundAPI.SoundPacks.SoundPackDataHandler");
+                var packs = (handler is null ? null : AccessTools.PropertyGetter(handler, "LoadedPacks"))
+                    ?? throw new MissingMemberException("SoundAPI.LoadedPacks");
+                loadedSoundPacks = () => (IEnumerable<SoundPack>)packs.Invoke(null, null);
+            } catch (Exception e) {
+                Logger.LogWarning("MiveNo: stav balíčků se nepodařilo sledovat. " + e.Message);
+            }
+        }
+        /// <summary>
+        /// Checks at most once a second, and only the components that can still change: Ready,
+        /// Failed and Missing are final.
+        /// </summary>
+        void UpdateComponentStatus() {
+            if (Time.unscaledTime < nextStatusCheck) return;
+            nextStatusCheck = Time.unscaledTime + 1f;
+            if (!IsFinal(MemesState)) MemesState = ReadMemesState();
+            if (!IsFinal(paintingsState)) paintingsState = ReadPaintingsState();
+        }
+        static bool IsFinal(ComponentState state) => state is ComponentState.Ready or ComponentState.Failed or ComponentState.Missing;
+        ComponentState ReadMemesState() {
+            if (!packFilesReady) return ComponentState.Missing;
+            if (packErrors?.Failed == true) return ComponentState.Failed;
+            var packs = loadedSoundPacks?.Invoke()?.ToList();
+            if (packConfig != null || packs?.Any(IsOwnPack) == true) return ComponentState.Ready;
+            // Packs loaded without this one: the sound API is done and did not take it.
+            return packs?.Count > 0 ? ComponentState.Inactive : ComponentState.Loading;
+        }
+        /// <summary>
+        /// The České Obrázky folders are the plug-in folders named after it, with everything in
+        /// them. Ready only when the paintings loader confirmed images from one of them in this
+        /// session's log; Failed once the main menu shows without that.
+        /// </summary>
+        ComponentState ReadPaintingsState() {
+            string[] folders;
+            try {
+                folders = Directory.EnumerateDirectories(Paths.PluginPath, "*CeskeObrazky*")
+                    .SelectMany(folder => Directory.EnumerateDirectories(folder, "*", SearchOption.AllDirectories).Prepend(folder))
+                    .ToArray();
+            } catch (IOException) {
+                folders = Array.Empty<string>();
+            }
+            if (folders.Length == 0) return ComponentState.Missing;
+            try {
+                using var log = new StreamReader(new FileStream(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"),
+                    FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                if (PaintingLoadLog.ConfirmsLoad(log, folders)) return ComponentState.Ready;
+            } catch (IOException e) {
+                Logger.LogWarning("MiveNo: log BepInExu nelze přečíst. " + e.Message);
+            }
+            if (!Chainloader.PluginInfos.Values.Any(info => info.Metadata.GUID.IndexOf("CustomPaintings", StringComparison.OrdinalIgnoreCase) >= 0))
+                return ComponentState.Inactive;
+            return IsMainPage() ? ComponentState.Failed : ComponentState.Loading;
+        }
+        void DisposeComponentStatus() {
+            if (packErrors == null) return;
+            BepInEx.Logging.Logger.Listeners.Remove(packErrors);
+            packErrors.Dispose();
+            packErrors = null;
+        }
+        ConfigEntry<bool> ceskeItemsSetting;
+        /// <summary>
+        /// The value fixed for the mission being set up; null until the first one.
+        /// </summary>
+        bool? missionCeskeItems;
+        Room publishedItemsRoom;
+        bool? publishedItems;
+        bool CanEditCeskeItems => itemsToggleReady && (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
+        /// <summary>
+        /// A client in a room follows the host's published value (null until it arrives); the host
+        /// and a single player use their own setting.
+        /// </summary>
+        bool? EffectiveCeskeItems => !itemsToggleReady ? null
+            : PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient ? PhotonNetwork.CurrentRoom.CustomProperties[CeskeItemsKey] as bool?
+            : ceskeItemsSetting.Value;
+        bool ShowCeskeItemsSwitch => ceskeItemsSetting != null;
+        /// <summary>
+        /// The host's choice is kept in config. The master latches it when it sets up a level's
+        /// valuables, and while it is off no CeskeItems path spawns in that level.
+        /// </summary>
+        void InitializeCeskeItemsLobby() {
+            try {
+                ceskeItemsSetting = Config.Bind("CeskeItems", "Enabled", true, "CeskeItems se objevují v misích. Nastavuje host, ostatní hráči používají jeho volbu.");
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(ValuableDirector), "SetupHost"),
+                    prefix: new HarmonyMethod(typeof(Plugin), nameof(LatchMissionCeskeItems)));
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(ValuableDirector), "Spawn"),
+                    prefix: new HarmonyMethod(typeof(Plugin), nameof(AllowCeskeItemSpawn)));
+                itemsToggleReady = true;
+            } catch (Exception e) {
+                Logger.LogWarning("CeskeItems: přepínač hosta se nepodařilo nastavit. " + e.Message);
+            }
+        }
+        static void LatchMissionCeskeItems() {
+            if (active != null) active.missionCeskeItems = active.ceskeItemsSetting.Value;
+        }
+        static bool AllowCeskeItemSpawn(PrefabRef __0) {
+            var plugin = active;
+            return plugin == null || plugin.missionCeskeItems != false || __0 == null || !plugin.ceskeItemPrefabPaths.Contains(__0.ResourcePath);
+        }
+        /// <summary>
+        /// The master publishes its value as a room property when the room is new or the value
+        /// changed.
+        /// </summary>
+        void UpdateCeskeItemsLobby() {
+            var room = PhotonNetwork.CurrentRoom;
+            if (!itemsToggleReady || room == null || !PhotonNetwork.IsMasterClient) {
+                publishedItemsRoom = null;
+                return;
+            }
+            bool value = ceskeItemsSetting.Value;
+            if (ReferenceEquals(publishedItemsRoom, room) && publishedItems == value) return;
+            if (!room.SetCustomProperties(new Hashtable { [CeskeItemsKey] = value })) return;
+            publishedItemsRoom = room;
+            publishedItems = value;
+        }
+        void ToggleCeskeItems() {
+            ceskeItemsSetting.Value = !ceskeItemsSetting.Value;
+            UpdateCeskeItemsLobby();
+        }
         void InitializeCeskeItems() {
             try {
                 var destroyRpc = AccessTools.DeclaredMethod(typeof(PhysGrabObjectImpactDetector), "DestroyObjectRPC");
@@ -363,7 +497,7 @@ namespace TalriDor {
             bool qapkaOk = RegisterQapkaValuables(plainTemplates);
             // One failure marks the whole component Failed, but items already registered stay
             // registered.
-            itemsState = siskaOk && statueOk && cabbageOk && flyGunJarOk && memeCollectiblesOk && qapkaOk ? ComponentState.Active : ComponentState.Failed;
+            itemsState = siskaOk && statueOk && cabbageOk && flyGunJarOk && memeCollectiblesOk && qapkaOk ? ComponentState.Ready : ComponentState.Failed;
         }
         PrefabRef RegisterCeskeValuable(string name, IEnumerable<PrefabRef> candidates,
             Action<GameObject> configure, bool spawnInLevels = true) {

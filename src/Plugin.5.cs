@@ -142,6 +142,23 @@ public sealed partial class Plugin : BaseUnityPlugin {
         return PlayItemClip(8, origin.position, origin, 0.85f, 12f);
     }
 
+    /// <summary>
+    /// One tooth voice for every tooth, so the seven teeth of a broken jar never talk at once.
+    /// </summary>
+    private static AudioSource toothVoice;
+
+    internal static bool ToothVoicePlaying => toothVoice != null && toothVoice.isPlaying;
+
+    /// <summary>
+    /// Returns null while another tooth is still speaking, or when the clip is missing.
+    /// </summary>
+    internal static AudioSource PlayToothVoice(Transform origin) {
+        if (ToothVoicePlaying) return null;
+        AudioSource source = PlayItemClip(10, origin.position, origin, 0.74f, 9f);
+        if (source != null) toothVoice = source;
+        return source;
+    }
+
     internal static AudioSource PlayItemClip(int index, Vector3 position, Transform follow, float volume, float range) {
         Plugin plugin = active;
         // Returns null when the plugin is gone or the slot is empty. The "clip == null" check also
@@ -428,7 +445,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     /// Music is muted only in streamer-safe mode, and then during the intro, in a known music room
     /// or in the arena.
     /// </summary>
-    private bool StreamerMutesMusic => streamSafe.Value && (IntroVisible || GetMusicRoom() != MusicRoom.Unknown || RunManager.instance != null && SemiFunc.RunIsArena());
+    private bool StreamerMutesMusic => streamSafe.Value && (IntroVisible || GetMusicRoom() != MusicRoom.None || RunManager.instance != null && SemiFunc.RunIsArena());
     private void InitializeStreamerMusic() {
         harmony.Patch(AccessTools.DeclaredMethod(typeof(AudioManager), "Update"), postfix: new HarmonyMethod(typeof(Plugin), nameof(MuteMusicMixer)));
         MethodInfo play = AccessTools.DeclaredMethod(typeof(Sound), "Play", new[] { typeof(Vector3), typeof(float), typeof(float), typeof(float), typeof(float) });

@@ -31,6 +31,132 @@ namespace TalriDor
 {
     public sealed partial class Plugin : BaseUnityPlugin
     {
+        private const string Id = "cz.miveno.ceskememes";
+        private const string PackName = "CeskeMemems";
+        private const string CzechLocaleCode = "cs-CZ";
+        private const string LoadingModName = "MiveNo";
+        /// <summary>
+        /// Relative to sounds/, without its extension (.ogg, .mp3 or .wav are tried in turn).
+        /// </summary>
+        private const string IntroTrack = "music";
+        private const string PonyClassic = "pony-classic.ogg";
+        private const string PonyRemix = "pony-remix.ogg";
+        /// <summary>
+        /// The only match of the pack's radio group and of its mission-loading group, in the
+        /// parent:object:clip form the sound API registers.
+        /// </summary>
+        private const string ShopRadioMatch = "*:Shop Radio:shop radio music";
+        private const string MissionLoadingMatch = "*:Loading UI:mission loading";
+        /// <summary>
+        /// Protocol keys: every client must use the same ones.
+        /// </summary>
+        private const string LobbyBuildKey = "cz.miveno.build";
+        private const string CeskeItemsKey = "cz.miveno.ceskeItems";
+        private const string PaintingsPage = "https://thunderstore.io/c/repo/p/MiveNo/CeskeObrazky/";
+        private const string DiscordUrl = "https://discord.gg/miveno";
+        private const string GoldenSwirlPath = "Valuables/03 Medium/Valuable Golden Swirl";
+        private const string GoldBarPath = "Valuables/01 Tiny/Valuable Gold Bar";
+        private const int CabbageImpactClip = 18;
+        private const int DumplingImpactClip = 19;
+        private const int QapkaOpenClip = 49;
+        private const int StartupCoverFrameCount = 80;
+        private const float VolumeTop = 24f;
+        private const float VolumeHeight = 132f;
+        private const float VolumeWidth = 41f;
+        private const float InfoCardGap = 10f;
+        private const float InfoCardWidth = 184f;
+        private const float InfoCardHeight = 238f;
+        private const float PaintingsDownloadHeight = 30f;
+        private const float PlayerWidth = 364f;
+        private const float PlayerHeight = 186f;
+        private const float PlaylistHeight = 160f;
+        private const float PlaylistViewHeight = 144f;
+        private const float PlaylistRowHeight = 36f;
+        private const float MenuReturnFloor = .05f;
+        private const float MenuReturnFadeTime = 2f;
+        private const float IntroDrop = 8f;
+        private const float IntroOpenTime = .9f;
+        private const float ScanDuration = 1.2f;
+        private const float ScanTimeout = 10f;
+        private const float ScanResultDuration = .5f;
+        private const float ShopRadioVolumeMultiplier = 1.35f;
+        /// <summary>
+        /// The live instance: set first in Awake and cleared in OnDestroy only if it is still this
+        /// one. Every Harmony callback reads it.
+        /// </summary>
+        private static Plugin active;
+        private Harmony harmony;
+        private ConfigEntry<bool> streamSafe;
+        private ConfigEntry<float> lobbyVolumeSetting;
+        private float lobbyVolume;
+        private ConfigEntry<string> donateUrl;
+        private ConfigFile packConfig;
+        private bool filterReady;
+        private TryFindAudioSource findAudioSource;
+        private Func<IEnumerable<SoundPack>> loadedSoundPacks;
+        private string soundsRoot;
+        private bool packFilesReady;
+        private ComponentState MemesState { get; set; }
+        private ComponentState paintingsState;
+        private ComponentState itemsState;
+        private bool itemsToggleReady;
+        private Dictionary<string, Dictionary<long, string>> czechStrings;
+        private CzechStringTableProvider czechProvider;
+        private bool waitForMouseRelease;
+        private bool lobbyCursor;
+        private bool trackingLockedPointer;
+        private bool previousCursorVisible;
+        private Vector2 lobbyPointer;
+        private CursorLockMode previousCursorLock;
+        private Texture2D cursor, farCursor;
+        private MusicRoom musicRoom;
+        private bool returningFromShop;
+        private bool playlistOpen;
+        private Vector2 playlistScroll;
+        private UnityWebRequest musicRequest;
+        private UnityWebRequestAsyncOperation musicOperation;
+        private AudioSource playerSource;
+        private AudioClip playerClip;
+        private bool musicPaused;
+        private AudioSource mutedGameSource;
+        private bool previousMusicMute;
+        private int seekControl, verticalControl;
+        private float verticalDragOffset;
+        private bool savingVolume;
+        private int scanPercent;
+        private ComponentState scanResult;
+        private float scanStarted;
+        private bool suppressNativeScan;
+        private MethodInfo setSplashState;
+        private object[] splashDoneArguments;
+        private AudioClip introClip;
+        private UnityWebRequest introRequest;
+        private Coroutine introLoader;
+        private string introTrackPath;
+        private bool introPlayed;
+        private Coroutine ponyLoad;
+        private UnityWebRequest ponyRequest;
+        private AudioClip ponyClassicClip, ponyRemixClip;
+        private Coroutine itemAudioLoad, itemSetup;
+        private UnityWebRequest itemAudioRequest;
+        private bool itemAudioLoaded;
+        private GameObject valuableTemplateRoot;
+        private UnityEngine.Audio.AudioMixer menuReturnMixer;
+        private float menuReturnOriginalDb;
+        private float nextTruckScan;
+        private string lobbyBuild;
+        private string versionNotice;
+        private Room versionRoom;
+        private int versionHost;
+        private float hostVersionDeadline, nextVersionCheck;
+        private AccessTools.FieldRef<SteamLobbyManager, Steamworks.Data.Lobby> currentSteamLobby;
+        private GUIStyle infoCard, infoTitle, infoVersion, loadingScanText, infoStreamer;
+        private GUIStyle componentName, componentReady, componentPending, componentProblem;
+        private GUIStyle itemsInfoMark, itemsHelpText, itemsHelpPanel;
+        private GUIStyle paypalButton, discordButton, streamerButton, downloadButton;
+        private GUIStyle musicTitle, musicArtist, musicTime, musicRightTime, transportHover, musicListSelected;
+        private GUIStyle playlistTitle, playlistArtist, volumeCard, musicCard, coverTile, introTitle, introByline;
+        private Texture2D modIcon, paypalIcon, discordIcon, startupCover, playShape, backShape;
         private static readonly Vector3 HaiseTStatueScale = new Vector3(1.8f, 2.15f, 1.55f);
         private static readonly string[] ScanNames = {"MiveNo", "České Obrázky", "CeskeItems"};
         /// <summary>

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Linq;
+using System.Text.Json;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
@@ -22,8 +23,32 @@ using TMPro;
 
 namespace TalriDor
 {
+    [BepInPlugin(Id, "České Memes", "3.0.6")]
     public sealed partial class Plugin : BaseUnityPlugin
     {
+        /// <summary>
+        /// Loads the shipped translations (collection name, then key id, to Czech text) and hooks
+        /// the game's LocalizationManager, registering at once if it is already awake. On any
+        /// failure czechStrings stays null, so no Czech locale is added.
+        /// </summary>
+        private void InitializeCzechLocalization()
+        {
+            try
+            {
+                string path = Path.Combine(Path.GetDirectoryName(Info.Location) ?? "", "cs-CZ.json");
+                var translations = JsonSerializer.Deserialize<Dictionary<string, Dictionary<long, string>>>(File.ReadAllText(path));
+                czechStrings = new Dictionary<string, Dictionary<long, string>>(translations, StringComparer.OrdinalIgnoreCase);
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(LocalizationManager), "Awake"),
+                    postfix: new HarmonyMethod(typeof(Plugin), nameof(AddCzechAfterLocalizationAwake)));
+                if (LocalizationManager.instance != null) RegisterCzechLocale(LocalizationManager.instance);
+            }
+            catch (Exception exception)
+            {
+                czechStrings = null;
+                Logger.LogWarning($"Češtinu se nepodařilo načíst. {exception.Message}");
+            }
+        }
+
         private static void AddCzechAfterLocalizationAwake(LocalizationManager __instance)
         {
             // Registers only for the live singleton, and only while a plugin instance is active.
@@ -109,7 +134,7 @@ namespace TalriDor
                     new Vector3(0.086f, 0.106f, 0.071f), Vector3.zero, false);
                 FlyGunJarModel.CreateTooth(prefab.transform, shader);
                 prefab.AddComponent<CeskeGrabVoice>();
-            }, disableOnImpact: false);
+            }, spawnInLevels: false);
             // The jar binds to the tooth's resource path, so it is not registered without the
             // tooth.
             if (tooth == null) return false;
@@ -125,7 +150,7 @@ namespace TalriDor
                 FlyGunJarModel.CreateJar(prefab.transform, transparent);
                 prefab.AddComponent<FlyGunJar>().Bind(tooth.ResourcePath);
                 prefab.AddComponent<CeskeGrabVoice>();
-            }, disableOnImpact: true);
+            }, spawnInLevels: true);
             return jar != null;
         }
         private void ConfigureHaiseTStatue(GameObject prefab)

@@ -18,7 +18,7 @@ internal sealed class ValuableGeometry<TFinish> where TFinish : struct, Enum
     /// moved to center. The rings get no end caps.
     /// </summary>
     internal void Shape(TFinish finish, Vector3 center, Vector3 size, Quaternion rotation,
-        (float Radius, float Height)[] profile, int sides, float irregularity = 0f, float phase = 0f)
+        (float Radius, float Height)[] profile, int sides = 48, float irregularity = 0f, float phase = 0f)
     {
         if (!faces.TryGetValue(finish, out var trianglesForFinish))
             faces[finish] = trianglesForFinish = new List<int>();
