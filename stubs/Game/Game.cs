@@ -341,7 +341,7 @@ public class Sound
     {
         if (Source == null) return;
         if (!playing) { Source.Stop(); return; }
-        if (Source.clip == null || !Sounds.Contains(Source.clip)) Source.clip = Pick();
+        if (Source.clip == null || !Source.isPlaying && !Sounds.Contains(Source.clip)) Source.clip = Pick();
         Source.loop = true;
         Source.volume = Volume * volumeMultiplier;
         Source.pitch = Pitch * pitchMultiplier;
@@ -589,6 +589,7 @@ public class EnemySnatcher : MonoBehaviour
         ceilingMoveSource = gameObject.AddComponent<AudioSource>();
         ceilingMoveSource.playOnAwake = false;
         ceilingMoveSource.loop = true;
+        ceilingMoveSource.clip = AudioClip.Create("snatcher ceiling move loop", 2 * 22050, 1, 22050, false);
     }
 
     private void Update()
