@@ -352,7 +352,9 @@ namespace TalriDor {
             if (!packFilesReady) return ComponentState.Missing;
             if (packErrors?.Failed == true) return ComponentState.Failed;
             var packs = loadedSoundPacks?.Invoke()?.ToList();
-            if (packConfig != null || packs?.Any(IsOwnPack) == true) return ComponentState.Ready;
+            // The loaded list decides: the config is bound before the pack has finished loading,
+            // so it only stands in when the list cannot be read.
+            if (packs != null ? packs.Any(IsOwnPack) : packConfig != null) return ComponentState.Ready;
             // Packs loaded without this one: the sound API is done and did not take it.
             return packs?.Count > 0 ? ComponentState.Inactive : ComponentState.Loading;
         }
