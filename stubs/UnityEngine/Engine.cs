@@ -43,6 +43,7 @@ namespace UnityEngine
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             AudioListener.pause = false;
+            Networking.UnityWebRequest.Latency = 0f;
             Mouse.current = new Mouse();
             GUI.Drawn.Clear();
             GUIUtility.hotControl = 0;

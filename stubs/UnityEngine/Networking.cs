@@ -1,6 +1,6 @@
 // Stand-in for UnityWebRequest as the plug-in uses it: audio clips read from file:// URIs.
-// A sent request finishes at the start of the next frame, with Success and a decoded clip or
-// with an error text.
+// A sent request finishes at the start of the next frame (or once the host's Latency has
+// passed), with Success and a decoded clip or with an error text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,7 +26,10 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly List<UnityWebRequest> inFlight = new();
+        /// <summary>Host part: seconds a request takes before it finishes (a slow disk); 0 is the next frame.</summary>
+        public static float Latency { get; set; }
         private UnityWebRequestAsyncOperation operation;
+        private float sentAt;
         private bool disposed;
         internal AudioType audioType;
         internal AudioClip clip;
@@ -42,6 +45,7 @@ namespace UnityEngine.Networking
         {
             if (disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            sentAt = Time.realtimeSinceStartup;
             inFlight.Add(this);
             return operation;
         }
@@ -63,6 +67,7 @@ namespace UnityEngine.Networking
         {
             foreach (var request in inFlight.ToArray())
             {
+                if (Time.realtimeSinceStartup < request.sentAt + Latency) continue;
                 inFlight.Remove(request);
                 request.Load();
             }
