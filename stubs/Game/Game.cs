@@ -17,7 +17,6 @@ using UnityEngine.SceneManagement;
 
 public class Level : ScriptableObject
 {
-    public string NarrativeName;
     public List<LevelValuables> ValuablePresets = new();
 }
 
@@ -45,7 +44,6 @@ public class PrefabRef
     public string ResourcePath { get; set; }
     public GameObject Prefab { get; set; }
     public object Bundle { get; set; }
-    public string PrefabName => Prefab != null ? Prefab.name : ResourcePath;
 }
 
 public static class SemiFunc
@@ -59,7 +57,6 @@ public static class SemiFunc
     public static bool IsMainMenu() => Current != null && Current == RunManager.instance.levelMainMenu;
     public static bool RunIsLobbyMenu() => Current != null && Current == RunManager.instance.levelLobbyMenu;
     public static bool RunIsLobby() => Current != null && Current == RunManager.instance.levelLobby;
-    public static bool RunIsShop() => Current != null && Current == RunManager.instance.levelShop;
     public static bool RunIsArena() => Current != null && Current == RunManager.instance.levelArena;
     public static bool IsLevelShop(Level level) => level != null && RunManager.instance != null && level == RunManager.instance.levelShop;
     public static bool RunIsLevel() => Current != null && RunManager.instance.levels.Contains(Current);
@@ -384,9 +381,6 @@ public class ShopRadio : MonoBehaviour
     [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayNewClipRPC(int index) => PlayClip(index);
 
-    /// <summary>The radio's button: the next track in the list.</summary>
-    public void NextClip() => PlayNewClipRPC(currentClip + 1);
-
     private void PlayClip(int index)
     {
         currentClip = index;
@@ -462,7 +456,6 @@ public class PhysGrabObject : MonoBehaviour
         if (grabber != null && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
     }
 
-    public void GrabEnded(PhysGrabber player) => playerGrabbing.Remove(player);
 }
 
 public class PhysGrabObjectImpactDetector : MonoBehaviour

@@ -49,7 +49,6 @@ namespace Photon.Realtime
         public int MasterClientId { get; set; }
         public Hashtable CustomProperties { get; } = new();
         public IReadOnlyList<Player> Players => players;
-        public int PlayerCount => players.Count;
         public Room(string name) { Name = name; }
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -103,7 +102,6 @@ namespace Photon.Pun
         public static Player MasterClient => CurrentRoom?.Players.FirstOrDefault(p => p.ActorNumber == CurrentRoom.MasterClientId);
         public static bool IsMasterClient => CurrentRoom != null && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static Player[] PlayerListOthers => CurrentRoom?.Players.Where(p => !p.IsLocal).ToArray() ?? Array.Empty<Player>();
-        public static Player[] PlayerList => CurrentRoom?.Players.ToArray() ?? Array.Empty<Player>();
 
         /// <summary>Host part: a fresh, disconnected client.</summary>
         public static void Reset(string nickName = "Hráč")
@@ -167,7 +165,6 @@ namespace Photon.Pun
         [NonSerialized] private MonoBehaviour[] rpcTargets;
         public List<Component> ObservedComponents;
         public int ViewID { get; private set; }
-        public bool IsMine => true;
 
         internal static void Reset()
         {

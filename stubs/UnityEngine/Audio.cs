@@ -127,7 +127,6 @@ namespace UnityEngine
             position = 0f;
         }
 
-        public void PlayOneShot(AudioClip oneShot) { }
         public void Pause() { if (playing) { playing = false; paused = true; } }
         public void UnPause() { if (paused) { paused = false; playing = true; } }
         public void Stop() { playing = paused = false; position = 0f; }

@@ -153,11 +153,6 @@ namespace UnityEngine
             Resume(coroutine);
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var c in coroutines) if (ReferenceEquals(c.owner, owner)) c.done = true;
-        }
-
         private static void Resume(Coroutine c)
         {
             if (c.done) return;
@@ -209,7 +204,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float delta)
         {
@@ -264,7 +258,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random random = new(1234);
-        public static void InitState(int seed) => random = new System.Random(seed);
         public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
         public static float value => (float)random.NextDouble();

@@ -25,7 +25,6 @@ namespace UnityEngine
         public virtual string name { get => nameField; set => nameField = value; }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => id;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -163,7 +162,6 @@ namespace UnityEngine
         {
             if (coroutine != null) coroutine.done = true;
         }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public sealed class GameObject : Object
@@ -286,8 +284,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Matrix4x4 localToWorldMatrix => parentField == null
@@ -307,7 +303,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
@@ -352,7 +347,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentField)

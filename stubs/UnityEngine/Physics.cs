@@ -31,7 +31,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {

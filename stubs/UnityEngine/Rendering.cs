@@ -48,7 +48,6 @@ namespace UnityEngine
             pixels = (Color[])colors.Clone();
         }
 
-        public Color GetPixel(int x, int y) => isReadable ? pixels[y * width + x] : throw new InvalidOperationException("Texture is not readable.");
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -114,7 +113,6 @@ namespace UnityEngine
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetOverrideTag(string tag, string value) => values["tag:" + tag] = value;
         public void EnableKeyword(string keyword) => values["keyword:" + keyword] = true;
         public void SetShaderPassEnabled(string pass, bool enabled) => values["pass:" + pass] = enabled;
@@ -142,7 +140,6 @@ namespace UnityEngine
             if (list.Any(i => i < 0 || i >= vertices.Length)) throw new ArgumentException("Mesh.SetTriangles: index out of bounds.");
             submeshes[submesh] = list.ToList();
         }
-        public int[] GetTriangles(int submesh) => submeshes[submesh].ToArray();
         public void RecalculateNormals() { }
         public void RecalculateBounds() { }
     }

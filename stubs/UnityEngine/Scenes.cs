@@ -41,8 +41,6 @@ namespace UnityEngine.Events
         // Runtime listeners are not serialized, so a copied object starts with none.
         [NonSerialized] private readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke()
         {
             foreach (var listener in listeners.ToArray()) listener();
