@@ -153,6 +153,32 @@ public class AudioHookTests : PluginTest
     }
 
     [Fact]
+    public void InARoomTheMasterSharesWhatThePonySeesAndClientsFollowIt()
+    {
+        Start();
+        ToMainMenu();
+        GameHost.HostLobbyMenu();
+        var (pony, _, remix, _) = SpawnPony();
+        string key = "cz.miveno.ponyVisible." + pony.GetComponent<Photon.Pun.PhotonView>().ViewID;
+        var room = Photon.Pun.PhotonNetwork.CurrentRoom;
+        Assert.Null(room.CustomProperties[key]);
+        pony.currentState = EnemySnatcher.State.Chase;
+        pony.targetVisible = true;
+        GameHost.Seconds(.5f);
+        Assert.Equal(true, room.CustomProperties[key]);
+        pony.targetVisible = false;
+        GameHost.Seconds(.5f);
+        Assert.Equal(false, room.CustomProperties[key]);
+        Assert.False(remix.isPlaying);
+
+        // Another player becomes master: this client follows the shared value, not its own sight.
+        room.MasterClientId = room.AddPlayer("Hostitel").ActorNumber;
+        room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [key] = true });
+        GameHost.Seconds(.5f);
+        Assert.True(remix.isPlaying);
+    }
+
+    [Fact]
     public void PonySettingOffSilencesTheEmitterAndDropsThePackSnatcherVoice()
     {
         Start(beforePlugin: () => File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "soundpack.CeskeMemems.cfg"), "[Enemies]\nPony = false\n"));
