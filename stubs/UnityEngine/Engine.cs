@@ -98,7 +98,7 @@ namespace UnityEngine
                 foreach (var b in behaviours)
                 {
                     if (!b) continue;
-                    Event.current = e.type == EventType.Used ? new Event { type = EventType.Used } : e;
+                    Event.current = e;
                     GUI.BeginCall();
                     CallMessage(b, "OnGUI");
                 }
@@ -183,16 +183,8 @@ namespace UnityEngine
         private static bool IsDone(object wait) => wait switch
         {
             AsyncOperation operation => operation.isDone,
-            Coroutine other => other.done,
-            WaitForSeconds seconds => Time.time >= seconds.until,
             _ => true
         };
-    }
-
-    public sealed class WaitForSeconds
-    {
-        internal readonly float until;
-        public WaitForSeconds(float seconds) { until = Time.time + seconds; }
     }
 
     public static class Time

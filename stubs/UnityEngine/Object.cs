@@ -80,8 +80,6 @@ namespace UnityEngine
                 .SelectMany(go => go.ComponentList.OfType<T>())
                 .Where(c => c && (inactive == FindObjectsInactive.Include || c is not Behaviour b || b.enabled))
                 .ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object
-            => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public class ScriptableObject : Object
@@ -250,7 +248,6 @@ namespace UnityEngine
             return go;
         }
 
-        public static GameObject Find(string name) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
 
         internal override void DestroyNow()
         {
@@ -353,7 +350,6 @@ namespace UnityEngine
                 if (ReferenceEquals(t, other)) return true;
             return false;
         }
-        public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
     }
 
     /// <summary>
