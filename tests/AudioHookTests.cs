@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -181,8 +180,11 @@ public class AudioHookTests : PluginTest
     [Fact]
     public void PonySettingOffSilencesTheEmitterAndDropsThePackSnatcherVoice()
     {
-        Start(beforePlugin: () => File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "soundpack.CeskeMemems.cfg"), "[Enemies]\nPony = false\n"));
+        Start();
         ToMainMenu();
+        // Turned off after the pack has read its setting, as a config manager would.
+        Assert.True(Field<BepInEx.Configuration.ConfigFile>("packConfig").TryGetEntry("Enemies", "Pony", out BepInEx.Configuration.ConfigEntry<bool> setting));
+        setting.Value = false;
         var (pony, classic, remix, ceiling) = SpawnPony();
         Assert.False(classic?.isPlaying == true || remix?.isPlaying == true);
         Assert.True(ceiling.isPlaying);

@@ -140,7 +140,7 @@ namespace loaforcsSoundAPI.SoundPacks.Data
     public sealed class SoundPack
     {
         private readonly Dictionary<string, (bool defaultValue, string description)> settings = new();
-        private readonly Dictionary<string, ConfigEntry<bool>> bound = new();
+        private readonly Dictionary<string, object> bound = new();
         public string Name { get; private set; }
         public string PackFolder { get; private set; }
         public ManualLogSource Logger { get; private set; }
@@ -202,7 +202,7 @@ namespace loaforcsSoundAPI.SoundPacks.Data
 
         private AudioClip LoadClip(string relative)
         {
-            string path = Path.Combine(PackFolder, relative);
+            string path = Path.Combine(PackFolder, "sounds", relative);
             try
             {
                 var type = Path.GetExtension(path).ToLowerInvariant() switch { ".wav" => AudioType.WAV, ".mp3" => AudioType.MPEG, _ => AudioType.OGGVORBIS };
@@ -222,14 +222,14 @@ namespace loaforcsSoundAPI.SoundPacks.Data
             foreach (var (id, setting) in settings)
             {
                 int split = id.IndexOf(':');
-                bound[id] = file.Bind(id[..split], id[(split + 1)..], setting.defaultValue, setting.description);
+                bound[id] = file.Bind(id[..split], id[(split + 1)..], setting.defaultValue, setting.description).Value;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal bool TryGetConfigValue(string id, out object returnValue)
         {
-            returnValue = bound.TryGetValue(id, out var entry) ? entry.Value : null;
+            returnValue = bound.GetValueOrDefault(id);
             return returnValue != null;
         }
     }
