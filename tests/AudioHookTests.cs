@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -182,8 +183,7 @@ public class AudioHookTests : PluginTest
     {
         Start();
         ToMainMenu();
-        // Turned off after the pack has read its setting, as a config manager would.
-        Assert.True(Field<BepInEx.Configuration.ConfigFile>("packConfig").TryGetEntry("Enemies", "Pony", out BepInEx.Configuration.ConfigEntry<bool> setting));
+        Assert.True(Field<ConfigFile>("packConfig").TryGetEntry("Enemies", "Pony", out ConfigEntry<bool> setting));
         setting.Value = false;
         var (pony, classic, remix, ceiling) = SpawnPony();
         Assert.False(classic?.isPlaying == true || remix?.isPlaying == true);

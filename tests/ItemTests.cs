@@ -170,18 +170,18 @@ public class ItemTests : ItemTest
         LoadLevel();
         var can = Item("Qapka");
         var trap = can.GetComponent<BottleTrap>();
-        var impact = can.GetComponent<PhysGrabObjectImpactDetector>();
+        var impact = HarmonyLib.Traverse.Create(can.GetComponent<PhysGrabObjectImpactDetector>()).Field<bool>("impactDisable");
         Break(can, 20f, can.transform.position);
         GameHost.Frames(1);
         Assert.True(trap.trapActive);
-        Assert.True(impact.ImpactDisabled);
+        Assert.True(impact.Value);
         Assert.True(can.GetComponent<Rigidbody>().linearVelocity.y > 4f);
         Assert.Contains(("qapka-fly.ogg", can), Playing());
         GameHost.Seconds(1.6f);
         Assert.True(trap.trapActive);
         GameHost.Seconds(0.3f);
         Assert.False(trap.trapActive);
-        Assert.False(impact.ImpactDisabled);
+        Assert.False(impact.Value);
         Assert.DoesNotContain(("qapka-fly.ogg", can), Playing());
         Assert.True(can);
     }

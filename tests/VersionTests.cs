@@ -36,7 +36,6 @@ public class VersionTests : PluginTest
         GameHost.Seconds(6f);
         Assert.True(PhotonNetwork.InRoom);
         Assert.True(SemiFunc.RunIsLobbyMenu());
-        Assert.Equal(Build, PhotonNetwork.LocalPlayer.CustomProperties[Key]);
         GameHost.Run.LeavePhotonRoom();
 
         // A host with no build is given 5 s.

@@ -29,13 +29,6 @@ namespace BepInEx
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute
-    {
-        public string DependencyGUID { get; }
-        public BepInDependency(string guid) { DependencyGUID = guid; }
-    }
-
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
@@ -236,7 +229,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin owner;
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public int Count => entries.Count;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -324,7 +316,7 @@ namespace BepInEx.Configuration
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16 }
 
     public interface ILogSource : IDisposable
     {

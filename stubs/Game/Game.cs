@@ -50,7 +50,6 @@ public static class SemiFunc
 {
     private static Level Current => RunManager.instance != null ? RunManager.instance.levelCurrent : null;
     public static bool IsMultiplayer() => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     public static bool MasterOnlyRPC(PhotonMessageInfo info) => !IsMultiplayer() || info.Sender != null && info.Sender.IsMasterClient;
     public static bool IsSplashScreen() => Current != null && Current == RunManager.instance.levelSplashScreen;
@@ -111,7 +110,7 @@ public class RunManager : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, EndWait, Death }
+    public enum gameState { Load, Start, Main, EndWait, Death }
     public static GameDirector instance;
     public gameState currentState = gameState.Main;
     private void Awake() => instance = this;
@@ -237,7 +236,7 @@ public class MenuCursor : MonoBehaviour
     private void Update() => overrideHideTimer = Math.Max(0f, overrideHideTimer - Time.deltaTime);
 }
 
-public enum InputKey { Jump, Crouch, Interact, LeftClick, RightClick, Menu }
+public enum InputKey { Interact, LeftClick }
 
 public class InputManager : MonoBehaviour
 {
@@ -345,7 +344,6 @@ public class Sound
         if (!Source.isPlaying) Source.Play();
     }
 
-    public void Stop() { if (Source != null) Source.Stop(); }
 }
 
 public class Arena : MonoBehaviour
@@ -465,8 +463,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float fragilityMultiplier = 1f, impactFragilityMultiplier = 1f;
     public UnityEvent onDestroy = new(), onAllImpacts = new(), onImpactLight = new(), onImpactMedium = new(), onImpactHeavy = new();
     public UnityEvent onAllBreaks = new(), onBreakLight = new(), onBreakMedium = new(), onBreakHeavy = new();
-
-    public bool ImpactDisabled => impactDisable;
 
     /// <summary>A hard impact breaks off value; sent to every client by the master.</summary>
     public void Break(float valueLost, Vector3 contactPoint, int breakLevel)
@@ -632,6 +628,7 @@ public class ValuableDirector : MonoBehaviour
     private void Awake() => instance = this;
 
     /// <summary>Spawns every valuable of the current level's presets, one per entry.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupHost()
     {
         var level = RunManager.instance.levelCurrent;

@@ -39,35 +39,26 @@ public static class GameHost
     }
 
     /// <summary>
-    /// Copies a built plug-in (its DLL and the data files beside it) into plugins/&lt;folder&gt; and
-    /// loads it as the chainloader does.
+    /// Copies a built plug-in into plugins/&lt;folder&gt;, as a mod manager installs its package: its
+    /// DLL and every data file of the build output, but no other assembly, symbols, .deps.json,
+    /// .runtimeconfig.json, app host (no extension) or hidden tool file. Then loads it as the
+    /// chainloader does.
     /// </summary>
     public static BaseUnityPlugin LoadPlugin(Type pluginType, string folder)
     {
-        string source = Path.GetDirectoryName(pluginType.Assembly.Location);
+        string source = Path.GetDirectoryName(pluginType.Assembly.Location), dll = Path.GetFileName(pluginType.Assembly.Location);
         string target = Path.Combine(Paths.PluginPath, folder);
-        Directory.CreateDirectory(target);
-        foreach (string directory in new[] { "sounds", "models", "covers", "replacers" })
-            CopyTree(Path.Combine(source, directory), Path.Combine(target, directory));
-        foreach (string file in Directory.EnumerateFiles(source))
+        foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
             string name = Path.GetFileName(file);
-            if (name == Path.GetFileName(pluginType.Assembly.Location) || name == "sound_pack.json" || name == "cs-CZ.json"
-                || name.EndsWith(".png", StringComparison.Ordinal))
-                File.Copy(file, Path.Combine(target, name), true);
-        }
-        return Chainloader.LoadPlugin(pluginType, Path.Combine(target, Path.GetFileName(pluginType.Assembly.Location)));
-    }
-
-    private static void CopyTree(string from, string to)
-    {
-        if (!Directory.Exists(from)) return;
-        foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            string destination = Path.Combine(to, Path.GetRelativePath(from, file));
+            bool build = !Path.HasExtension(name) || name.StartsWith('.')
+                || new[] { ".dll", ".pdb", ".deps.json", ".runtimeconfig.json" }.Any(suffix => name.EndsWith(suffix, StringComparison.Ordinal));
+            if (build && name != dll) continue;
+            string destination = Path.Combine(target, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(destination));
             File.Copy(file, destination, true);
         }
+        return Chainloader.LoadPlugin(pluginType, Path.Combine(target, dll));
     }
 
     /// <summary>

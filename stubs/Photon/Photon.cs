@@ -79,7 +79,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
+    public enum RpcTarget { All, Others, MasterClient, OthersBuffered }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }

@@ -2,7 +2,6 @@
 // whose data lives in a dictionary in process. The host sets whether Steam is running and who
 // owns a lobby.
 using System.Collections.Generic;
-using Steamworks.Data;
 
 namespace Steamworks
 {

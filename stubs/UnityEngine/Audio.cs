@@ -8,8 +8,8 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
@@ -95,7 +95,9 @@ namespace UnityEngine
         internal static Action<AudioSource> BeforePlay;
 
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
+        private float volumeValue = 1f;
+        public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
+        public float pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
         public bool loop, mute, playOnAwake = true;
         public AudioRolloffMode rolloffMode;
         public AudioMixerGroup outputAudioMixerGroup;

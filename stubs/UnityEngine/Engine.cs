@@ -230,7 +230,7 @@ namespace UnityEngine
         public static string version => "0.3.0";
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -252,15 +252,12 @@ namespace UnityEngine
         private static System.Random random = new(1234);
         public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
-        public static float value => (float)random.NextDouble();
     }
 
     public static class Debug
     {
         /// <summary>Lets a host route Unity's log, as BepInEx does with its "Unity Log" source.</summary>
         public static Action<string, string> LogReceived { get; set; }
-        public static void Log(object message) => Write("Log", message);
-        public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception)
         {

@@ -9,12 +9,12 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, Repaint = 7, Layout = 8, Used = 12 }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperRight = 2, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
-    public enum FocusType { Native, Keyboard, Passive }
+    public enum FocusType { Passive = 2 }
 
     /// <summary>One recorded draw: what kind, its text (or texture name) and its rect on screen.</summary>
     public readonly record struct GuiDraw(string Kind, string Text, Rect Screen);
@@ -32,7 +32,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text = "", tooltip = "";
-        public Texture image;
         public static GUIContent none => new();
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
@@ -72,14 +71,13 @@ namespace UnityEngine
 
     public sealed class GUISkin
     {
-        public GUIStyle label = new(), button = new(), box = new();
+        public GUIStyle label = new();
     }
 
     public static class GUIUtility
     {
         public static int hotControl { get; set; }
         public static int GetControlID(FocusType focus, Rect position) => ++GUI.controlCounter;
-        public static int GetControlID(FocusType focus) => ++GUI.controlCounter;
     }
 
     public static class GUI
@@ -140,7 +138,6 @@ namespace UnityEngine
             return mouse != null && groups.Peek().clip.Contains(new Vector2(mouse.position.ReadValue().x, Screen.height - mouse.position.ReadValue().y));
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", text, position);
 
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);

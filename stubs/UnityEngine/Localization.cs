@@ -23,7 +23,6 @@ namespace UnityEngine.Localization
     {
         private readonly List<IMetadata> items = new();
         public void AddMetadata(IMetadata metadata) => items.Add(metadata);
-        public T GetMetadata<T>() where T : IMetadata => items.OfType<T>().FirstOrDefault();
     }
 
     public class Locale : ScriptableObject
@@ -77,7 +76,6 @@ namespace UnityEngine.Localization.Tables
             Entries.Add(entry);
             return entry;
         }
-        public SharedTableEntry GetEntry(string key) => Entries.FirstOrDefault(e => e.Key == key);
     }
 
     public class LocalizationTable : ScriptableObject
@@ -105,7 +103,6 @@ namespace UnityEngine.Localization.Tables
             return entry;
         }
         public StringTableEntry GetEntry(long keyId) => entries.TryGetValue(keyId, out var entry) ? entry : null;
-        public StringTableEntry GetEntry(string key) => SharedData?.GetEntry(key) is { } shared ? GetEntry(shared.Id) : null;
     }
 }
 
@@ -173,7 +170,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result { get; }
         public AsyncOperationStatus Status { get; }
         public string OperationException { get; }
-        public bool IsDone => valid;
         public bool IsValid() => valid;
         internal AsyncOperationHandle(TObject result, string error)
         {

@@ -12,15 +12,12 @@ namespace UnityEngine
         public static Vector2 one => new(1, 1);
         public static Vector2 up => new(0, 1);
         public static Vector2 right => new(1, 0);
-        public float magnitude => MathF.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => $"({x:0.##}, {y:0.##})";
@@ -195,7 +192,6 @@ namespace UnityEngine
         private float[] m;
         private float[] M => m ??= new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
         public static Matrix4x4 identity => new() { m = new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } };
-        public float this[int row, int column] { get => M[row * 4 + column]; set { m = (float[])M.Clone(); m[row * 4 + column] = value; } }
 
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
         {
@@ -259,7 +255,6 @@ namespace UnityEngine
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
         public Vector2 center => new(x + width / 2f, y + height / 2f);
-        public Vector2 position => new(x, y);
         public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
         public override string ToString() => $"(x:{x:0.#}, y:{y:0.#}, w:{width:0.#}, h:{height:0.#})";
     }
@@ -305,7 +300,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Abs(float v) => MathF.Abs(v);

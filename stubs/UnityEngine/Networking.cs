@@ -10,7 +10,6 @@ namespace UnityEngine
     public class AsyncOperation
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 }
 
@@ -23,7 +22,7 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
         private static readonly List<UnityWebRequest> inFlight = new();
         /// <summary>Host part: seconds a request takes before it finishes (a slow disk); 0 is the next frame.</summary>

@@ -3,12 +3,11 @@
 // BoxColliders in world space.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { VelocityChange = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public sealed class PhysicsMaterial : Object { }
 
@@ -23,7 +22,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -87,15 +85,11 @@ namespace UnityEngine
 
     public sealed class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float height { get; set; } = 2f;
         public float radius { get; set; } = 0.5f;
     }
 
-    public sealed class SphereCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-    }
+    public sealed class SphereCollider : Collider { }
 
     public sealed class MeshCollider : Collider { }
 
@@ -105,20 +99,19 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.position;
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
-            linearVelocity += mode is ForceMode.VelocityChange or ForceMode.Acceleration ? force : force / Math.Max(mass, 1e-4f);
+            linearVelocity += force;
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
             if (isKinematic) return;
-            angularVelocity += mode is ForceMode.VelocityChange or ForceMode.Acceleration ? torque : torque / Math.Max(mass, 1e-4f);
+            angularVelocity += torque;
         }
     }
 
@@ -137,13 +130,6 @@ namespace UnityEngine
                 if (collider.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
             }
             return hits.ToArray();
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance)
-        {
-            var hits = RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-            hit = hits.OrderBy(h => h.distance).FirstOrDefault();
-            return hits.Length > 0;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1 }
 
     public class Texture : Object
     {
@@ -107,10 +107,8 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public void SetOverrideTag(string tag, string value) => values["tag:" + tag] = value;
@@ -147,12 +145,10 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
         public Material sharedMaterial
         {
@@ -171,8 +167,8 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new() { name = fontname };
     }
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Cone = 4 }
 
     public sealed class ParticleSystem : Component
     {
@@ -187,7 +183,6 @@ namespace UnityEngine
         public MainModule main => new(this);
         public EmissionModule emission => new(this);
         public ShapeModule shape => new(this);
-        public bool isPlaying => playingValue;
         public void Play() => playingValue = true;
         public void Stop() => playingValue = false;
 
@@ -252,6 +247,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }

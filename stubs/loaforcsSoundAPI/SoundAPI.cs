@@ -216,6 +216,7 @@ namespace loaforcsSoundAPI.SoundPacks.Data
             }
         }
 
+        /// <summary>Reads each setting once, when the pack's config file is bound, and keeps that value.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void Bind(ConfigFile file)
         {
