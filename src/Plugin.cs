@@ -188,7 +188,7 @@ namespace TalriDor
             var (layer, material, shader) = PrepareValuableModel(prefab);
             // Centres and sizes are in unscaled units; AddStatueCollider multiplies them by
             // HaiseTStatueScale.
-            AddStatueCollider(prefab.transform, layer, material, new Vector3(0f, -0.61f, MenuReturnFloor),
+            AddStatueCollider(prefab.transform, layer, material, new Vector3(0f, -0.61f, 0.05f),
                 new Vector3(1.02f, 0.14f, 0.83f));
             AddStatueCollider(prefab.transform, layer, material, new Vector3(0f, -0.30f, -0.02f),
                 new Vector3(0.86f, 0.54f, 0.53f));
